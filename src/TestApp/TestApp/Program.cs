@@ -22,7 +22,7 @@ namespace testapp
             string ticketType = "";
             string terminal = "";
             string department = "";
-            string cafeComment = "";
+            string productName = "";
             string totalPrice = "";
             string paymentType = "";
             string ticketEntity = "";
@@ -39,7 +39,7 @@ namespace testapp
             terminal = lines[5];
             department = lines[6];
             ticketEntity = lines[7];
-            cafeComment = lines[8];
+            productName = lines[8];
             totalPrice = lines[9];
             paymentType = lines[10];
             ticketCount = lines[11];
@@ -118,7 +118,7 @@ namespace testapp
                  var ticketresult = JObject.Parse(ticketResponse.Content.ReadAsStringAsync().Result);
 
                  //2 ADDORDER
-                 terminalTicketPost = "mutation m {addOrderToTerminalTicket(terminalId:\""+terminalId+"\",productName:\""+cafeComment+"\",quantity:1)}";
+                 terminalTicketPost = "mutation m {addOrderToTerminalTicket(terminalId:\""+terminalId+"\",productName:\""+productName+"\",quantity:1)}";
                  ticketData = new Dictionary<string, string>
                  {
                      {"query",terminalTicketPost }
