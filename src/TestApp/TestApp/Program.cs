@@ -89,7 +89,6 @@ namespace testapp
                  var api = server+"/api/graphql";                                            // Geçici api endpoint'i oluştur daha sonra
                  
                
-                 string values2 = JsonConvert.SerializeObject(values);                       // Serilized ( cümlere benzer toptan value'ları çekip kullanmanı saglar )
                                      
                  string response2 = wc.UploadString(api,JsonConvert.SerializeObject(values)); // Function' için sunucuya gönder ve farklı bir değer olarak bekle
                
